@@ -7,6 +7,8 @@ using MelonLoader;
 using SpawnPointMod;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(SpawnPointModMain), "SydaTor Spawn", "1.0.0", "SydaTor")]
+
 namespace SpawnPointMod
 {
     public class SpawnPointModMain : MelonMod
