@@ -48,7 +48,7 @@ while ((line = Console.ReadLine()) != null)
                 rig.physicsRig = physics.Add(new PhysicsRig());
                 health = physics.Add(new Player_Health());
                 Player.Head = new Transform(physics, new Vector3(0, 1.7f, 0));
-                Physics.colliders.Add(new Transform(physics, new Vector3(0, 0.8f, 0)).Add(new Collider { size = new Vector3(0.5f, 1.4f, 0.5f) }));
+                Box(new Vector3(0, 0.8f, 0), new Vector3(0.5f, 1.4f, 0.5f), physics);
                 Player.RigManager = rig;
                 break;
             case "move": Player.RigManager.physicsRig.transform.position = Vec(arg); break;
@@ -97,7 +97,7 @@ void Frame()
     MelonCoroutines.Step();
 }
 
-static void Box(Vector3 center, Vector3 size) => Physics.colliders.Add(new Transform(null, center).Add(new Collider { size = size }));
+static void Box(Vector3 center, Vector3 size, Transform parent = null) => Physics.colliders.Add(new Transform(parent, center).Add(new Collider { size = size }));
 
 static float[] Numbers(string text) => text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
 
